@@ -369,9 +369,30 @@ public partial class MainPage : ContentPage
 
     private void StartDeviceWatcher()
     {
+        // The same selector as LoadRiders; a reader coming or going reloads the list.
+        _watcher = DeviceInformation.CreateWatcher(HidDevice.GetDeviceSelector(usagePage, usageId));
+        _watcher.Added += (s, e) => MainThread.BeginInvokeOnMainThread(LoadRiders);
+        _watcher.Removed += (s, e) => MainThread.BeginInvokeOnMainThread(LoadRiders);
+        _watcher.Start();
     }
 
     private async Task MonitorDeviceAsync()
     {
+        // Once a second, a connected reader that the selector no longer finds is let go as a
+        // Disconnect click does.
+        while (true)
+        {
+            await Task.Delay(1000);
+            if (!hid.IsConnected) continue;
+
+            var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(usagePage, usageId));
+            if (!devices.Any(d => d.Id == hid.DeviceId))
+            {
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    if (_isConnected) ConnectButton_Clicked(ConnectButton, EventArgs.Empty);
+                });
+            }
+        }
     }
 }
