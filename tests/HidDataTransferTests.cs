@@ -32,7 +32,8 @@ public class HidDataTransferTests : IDisposable
         _reader.SendInputReport(new byte[] { 0x01, 0x02, 0x11, 0x00 });
         _reader.SendInputReport(new byte[] { 0x02, 0x02, 0x22 });
         _reader.SendInputReport(new byte[] { 0x02, 0x02, 0x33, 0x00 });
-        Thread.Sleep(200);
+        while (_reader.Replying)
+            Thread.Sleep(10);
         Assert.Equal(new byte[] { 0x33 }, flags);
     }
 

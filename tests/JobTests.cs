@@ -19,11 +19,7 @@ public class JobTests : IDisposable
 
     private string[] Do(string command) => _host.Do(command).Split('\n');
 
-    private string[] Screen()
-    {
-        Thread.Sleep(200);
-        return DesktopHost.Loop.Invoke(_host.Screen).Split('\n');
-    }
+    private string[] Screen() => _host.Screen().Split('\n');
 
     private string[] Connect()
     {
@@ -41,7 +37,7 @@ public class JobTests : IDisposable
             ((IButtonController)_host.Page.FindByName<StackLayout>("SectorPanel").OfType<Button>().Single()).SendClicked();
             return 0;
         });
-        Thread.Sleep(200);
+        _host.Screen();
         return DesktopHost.Loop.Invoke(() => _host.Page.FindByName<Label>("SectorStatusLabel").Text);
     }
 
@@ -122,7 +118,10 @@ public class JobTests : IDisposable
         Do("unplug");
         var screen = Screen();
         for (var i = 0; i < 30 && !screen.Contains("The device is disconnected"); i++)
+        {
+            Thread.Sleep(100);
             screen = Screen();
+        }
         Assert.Contains("The device is disconnected", screen);
         Assert.Contains("button [Connect]", screen);
     }
@@ -172,7 +171,7 @@ public class JobTests : IDisposable
     {
         Connect();
         _host.Reader.SendInputReport(new byte[] { 0x02, 0x01, 0x05 });
-        var screen = Do("pick 0");
+        var screen = Screen();
         Assert.Contains("[x] 26BIT", screen);
         Assert.Contains("[x] COMA", screen);
         Assert.Equal(7, screen.Count(line => line.StartsWith("[ ]")));

@@ -28,7 +28,7 @@ public class DesktopHost
         {
             var mauiApp = MauiProgram.CreateMauiApp();
             var context = new MauiContext(mauiApp.Services);
-            var app = (IApplication)mauiApp.Services.GetRequiredService<IApplication>();
+            var app = mauiApp.Services.GetRequiredService<IApplication>();
             Window = (Window)app.CreateWindow(new ActivationState(context));
             var handler = new NativeWindowHandler();
             handler.SetMauiContext(context);
@@ -53,9 +53,7 @@ public class DesktopHost
     {
         var words = line.Split(' ', 2);
         var text = words.Length > 1 ? words[1] : "";
-        var complaint = Loop.Invoke(() => Command(words[0], text));
-        Thread.Sleep(200);
-        return complaint + Loop.Invoke(Screen);
+        return Loop.Invoke(() => Command(words[0], text)) + Screen();
     }
 
     private string Command(string verb, string text)
@@ -94,7 +92,15 @@ public class DesktopHost
         }
     }
 
+    // The page as text, once the reader's replies have reached the main loop.
     public string Screen()
+    {
+        while (Reader.Replying)
+            Thread.Sleep(10);
+        return Loop.Invoke(Text);
+    }
+
+    private string Text()
     {
         var lines = new List<string>();
         foreach (var (view, hidden) in Views(Page, false))

@@ -6,7 +6,7 @@ using Host;
 
 var host = new DesktopHost();
 Console.WriteLine($"window {host.AppWindow.Size.Width}x{host.AppWindow.Size.Height} at {host.AppWindow.Position.X},{host.AppWindow.Position.Y}");
-var screen = DesktopHost.Loop.Invoke(host.Screen);
+var screen = host.Screen();
 Console.Write(screen);
 string? line;
 while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
@@ -17,6 +17,6 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
 }
 // The reader's absence is noticed about once a second: give the page that long before ending.
 Thread.Sleep(1500);
-var last = DesktopHost.Loop.Invoke(host.Screen);
+var last = host.Screen();
 if (last != screen)
     Console.Write("> (a moment later)\n" + last);

@@ -24,12 +24,6 @@ public class DeviceInformation
 
 public class DeviceInformationUpdate
 {
-    internal DeviceInformationUpdate(string id)
-    {
-        Id = id;
-    }
-
-    public string Id { get; }
 }
 
 public class DeviceWatcher
@@ -50,7 +44,7 @@ public class DeviceWatcher
         {
             if (!device.Matches(_selector)) return;
             if (attached) Added?.Invoke(this, new DeviceInformation(device.Id));
-            else Removed?.Invoke(this, new DeviceInformationUpdate(device.Id));
+            else Removed?.Invoke(this, new DeviceInformationUpdate());
         };
     }
 }

@@ -32,7 +32,7 @@ public sealed class HidDevice : IDisposable
     }
 
     public HidOutputReport CreateOutputReport(ushort reportId) =>
-        new(reportId, new Storage.Streams.Buffer(new byte[Mr2Reader.ReportLength]));
+        new(new Storage.Streams.Buffer(new byte[Mr2Reader.ReportLength]));
 
     public Task<uint> SendOutputReportAsync(HidOutputReport report)
     {
@@ -74,12 +74,10 @@ public sealed class HidInputReport
 
 public sealed class HidOutputReport
 {
-    internal HidOutputReport(ushort id, IBuffer data)
+    internal HidOutputReport(IBuffer data)
     {
-        Id = id;
         Data = data;
     }
 
-    public ushort Id { get; }
     public IBuffer Data { get; set; }
 }

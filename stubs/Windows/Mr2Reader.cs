@@ -30,6 +30,11 @@ public class Mr2Reader
 
     internal event Action<byte[]>? Replied;
 
+    private int _replying;
+
+    // True while a reply is on its way to the app.
+    public bool Replying => Volatile.Read(ref _replying) > 0;
+
     public void Attach()
     {
         lock (Attached) Attached.Add(this);
@@ -81,5 +86,13 @@ public class Mr2Reader
     }
 
     // Raises an input report from the reader on another thread, as Windows does.
-    public void SendInputReport(byte[] report) => Task.Run(() => Replied?.Invoke(report));
+    public void SendInputReport(byte[] report)
+    {
+        Interlocked.Increment(ref _replying);
+        Task.Run(() =>
+        {
+            Replied?.Invoke(report);
+            Interlocked.Decrement(ref _replying);
+        });
+    }
 }

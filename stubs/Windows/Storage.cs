@@ -7,7 +7,6 @@ namespace Windows.Storage
 {
     public enum FileAccessMode
     {
-        Read,
         ReadWrite
     }
 }

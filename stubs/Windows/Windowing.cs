@@ -100,9 +100,7 @@ namespace Microsoft.UI.Windowing
 
     public enum DisplayAreaFallback
     {
-        None,
-        Primary,
-        Nearest
+        Primary
     }
 
     public class DisplayArea
