@@ -62,7 +62,8 @@ public class DesktopHost
         switch (verb)
         {
             case "pick":
-                views.OfType<Picker>().First().SelectedIndex = int.Parse(text);
+                if (!int.TryParse(text, out var index)) return $"no item '{text}'\n";
+                views.OfType<Picker>().First().SelectedIndex = index;
                 return "";
             case "click":
                 var button = views.OfType<Button>().FirstOrDefault(b => b.Text == text);
