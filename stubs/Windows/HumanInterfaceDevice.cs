@@ -1,6 +1,7 @@
 /*
  * Stand-in for Windows.Devices.HumanInterfaceDevice: builds the HID selector, opens an attached
- * device by ID, carries output reports to it and raises its replies as input reports.
+ * device by ID, carries output reports to it (failing once it is unplugged) and raises its replies
+ * as input reports.
  */
 using Windows.Foundation;
 using Windows.Storage;
@@ -36,6 +37,8 @@ public sealed class HidDevice : IDisposable
 
     public Task<uint> SendOutputReportAsync(HidOutputReport report)
     {
+        lock (Mr2Reader.Attached)
+            if (!Mr2Reader.Attached.Contains(_reader)) throw new IOException("The device is not connected.");
         var bytes = ((Storage.Streams.Buffer)report.Data).Bytes;
         _reader.Receive(bytes);
         return Task.FromResult((uint)bytes.Length);
