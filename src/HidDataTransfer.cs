@@ -104,7 +104,7 @@ public class HidDataTransfer
         }
         catch (Exception ex)
         {
-
+            throw;
         }
     }
 }

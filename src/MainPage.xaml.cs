@@ -182,8 +182,15 @@ public partial class MainPage : ContentPage
         // Command byte 2 asks for the current mode; the checkboxes only change when the hid object
         // raises one of its mode events.
         byte[] dataToSend = { 2 }; // READ COMMAND
-        await hid.SendDataAsync(dataToSend, 2);
-        StatusLabel.Text = "Reading requested...";
+        try
+        {
+            await hid.SendDataAsync(dataToSend, 2);
+            StatusLabel.Text = "Reading requested...";
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = $"Sending error: {ex.Message}";
+        }
     }
 
     // Event when pressing the Record button
@@ -217,8 +224,15 @@ public partial class MainPage : ContentPage
         dataToSend[1] = (byte)(flags & 0xFF);        // младший байт
         dataToSend[2] = (byte)((flags >> 8) & 0xFF); // старший байт
 
-        await hid.SendDataAsync(dataToSend, 2);
-        StatusLabel.Text = $"Sent: 0x{flags:X4}";
+        try
+        {
+            await hid.SendDataAsync(dataToSend, 2);
+            StatusLabel.Text = $"Sent: 0x{flags:X4}";
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = $"Sending error: {ex.Message}";
+        }
     }
 
     public event Action<byte> ModeByteReceived = delegate { };
