@@ -31,10 +31,10 @@ namespace ConfiguratorMR2
                     int screenHeight = display.WorkArea.Height;
                     int windowWidth = 400;
                     int windowHeight = 820;
-                    // Centres by halving the spare space: a 1920×1040 work area gives (1920-400)/2
-                    // = 760 and (1040-820)/2 = 110.
-                    int moveX = (screenWidth - windowWidth) / 2;
-                    int moveY = (screenHeight - windowHeight) / 2;
+                    // Centres by halving the spare space from the work area's corner: a 1920×1040 work
+                    // area at 0,0 gives (1920-400)/2 = 760 and (1040-820)/2 = 110.
+                    int moveX = display.WorkArea.X + (screenWidth - windowWidth) / 2;
+                    int moveY = display.WorkArea.Y + (screenHeight - windowHeight) / 2;
                     appWin.Move(new Windows.Graphics.PointInt32(moveX, moveY));
                 }
             };
