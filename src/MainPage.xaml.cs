@@ -1,6 +1,6 @@
 /*
  * Finds the attached reader, connects to it through an HidDataTransfer instance, and maps a row of
- * nine checkboxes to one option byte. LoadRiders fills Riders and deviceIds from a HID selector
+ * nine checkboxes to one option byte. LoadReaders fills Readers and deviceIds from a HID selector
  * filtered by vendor ID. Picking a name stores its device ID, and the connect button uses that ID
  * to connect, or disconnects when already connected. The mode buttons send one-byte or three-byte
  * command packets, and a block write sends an 18-byte packet. Replies arrive as events from the
@@ -18,13 +18,13 @@ public partial class MainPage : ContentPage
 {
     private HidDataTransfer hid;
     /// <summary>
-    /// Riders is the picker's ItemsSource, so Clear and Add in LoadRiders update the picker
+    /// Readers is the picker's ItemsSource, so Clear and Add in LoadReaders update the picker
     /// directly.
     /// </summary>
-    public ObservableCollection<string> Riders { get; set; } = new();
+    public ObservableCollection<string> Readers { get; set; } = new();
     /// <summary>
     /// Matched as four uppercase hex digits against the "VID_" part of device IDs; usagePage and
-    /// usageId build the HID device selector in LoadRiders.
+    /// usageId build the HID device selector in LoadReaders.
     /// </summary>
     public ushort vendorId = 0x0483;
     public ushort usagePage = 0xFF00;
@@ -60,14 +60,14 @@ public partial class MainPage : ContentPage
         ReaderLabel.IsVisible = false;
         SectorPanel.IsVisible = false;
 
-        RiderPicker.ItemsSource = Riders;
-        RiderPicker.SelectedIndexChanged += RiderPicker_SelectedIndexChanged;
+        ReaderPicker.ItemsSource = Readers;
+        ReaderPicker.SelectedIndexChanged += ReaderPicker_SelectedIndexChanged;
 
         hid = new HidDataTransfer();
 
-        // LoadRiders is async void, so the constructor does not wait for the device search; the
+        // LoadReaders is async void, so the constructor does not wait for the device search; the
         // picker fills in when FindAllAsync completes.
-        LoadRiders();
+        LoadReaders();
         hid.ModeByteReceived += UpdateModeByteFromDevice;
         hid.ModeFlagsReceived += UpdateFlagsFromDevice;
         hid.SectorWriteStatusReceived += UpdateSectorStatus;
@@ -90,7 +90,7 @@ public partial class MainPage : ContentPage
     
 
     // Event: when selecting an item from the List
-    private void RiderPicker_SelectedIndexChanged(object sender, EventArgs e)
+    private void ReaderPicker_SelectedIndexChanged(object sender, EventArgs e)
     {
         // SelectedIndex is -1 when the selection is cleared, which would make the Items lookup
         // fail.
@@ -353,10 +353,10 @@ public partial class MainPage : ContentPage
     }
 
     // Device search
-    private async void LoadRiders()
+    private async void LoadReaders()
     {
         // Both are cleared together so the picker names and the ID map stay in step.
-        Riders.Clear();
+        Readers.Clear();
         deviceIds.Clear();
         // We filter by Garlatix VID
         var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(usagePage, usageId));
@@ -370,7 +370,7 @@ public partial class MainPage : ContentPage
                 string name = "Garlatix reader MR2";
                 if (!deviceIds.ContainsKey(name))
                 {
-                    Riders.Add(name);
+                    Readers.Add(name);
                     deviceIds.Add(name, device.Id);
                     break;
                 }
@@ -378,15 +378,15 @@ public partial class MainPage : ContentPage
         }
         // Overrides the XAML title once the search completes, depending on whether a reader was
         // found.
-        RiderPicker.Title = Riders.Count == 0 ? "No Readers Available" : "Select a Reader";
+        ReaderPicker.Title = Readers.Count == 0 ? "No Readers Available" : "Select a Reader";
     }
 
     private void StartDeviceWatcher()
     {
-        // The same selector as LoadRiders; a reader coming or going reloads the list.
+        // The same selector as LoadReaders; a reader coming or going reloads the list.
         _watcher = DeviceInformation.CreateWatcher(HidDevice.GetDeviceSelector(usagePage, usageId));
-        _watcher.Added += (s, e) => MainThread.BeginInvokeOnMainThread(LoadRiders);
-        _watcher.Removed += (s, e) => MainThread.BeginInvokeOnMainThread(LoadRiders);
+        _watcher.Added += (s, e) => MainThread.BeginInvokeOnMainThread(LoadReaders);
+        _watcher.Removed += (s, e) => MainThread.BeginInvokeOnMainThread(LoadReaders);
         _watcher.Start();
     }
 
