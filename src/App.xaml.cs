@@ -24,13 +24,13 @@ namespace ConfiguratorMR2
                     var id = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hWnd);
                     var appWin = Microsoft.UI.Windowing.AppWindow.GetFromWindowId(id);
                     
-                    appWin.Resize(new Windows.Graphics.SizeInt32(400, 820));
+                    int windowWidth = 400;
+                    int windowHeight = 820;
+                    appWin.Resize(new Windows.Graphics.SizeInt32(windowWidth, windowHeight));
 
                     var display = Microsoft.UI.Windowing.DisplayArea.GetFromWindowId(id, Microsoft.UI.Windowing.DisplayAreaFallback.Primary);
                     int screenWidth = display.WorkArea.Width;
                     int screenHeight = display.WorkArea.Height;
-                    int windowWidth = 400;
-                    int windowHeight = 820;
                     // Centres by halving the spare space from the work area's corner: a 1920×1040 work
                     // area at 0,0 gives (1920-400)/2 = 760 and (1040-820)/2 = 110.
                     int moveX = display.WorkArea.X + (screenWidth - windowWidth) / 2;
