@@ -56,7 +56,6 @@ public partial class MainPage : ContentPage
     public MainPage()
     {
         InitializeComponent();
-        ReaderLabel.IsVisible = true;
         ReaderLabel.IsVisible = false;
         SectorPanel.IsVisible = false;
 
